@@ -359,9 +359,8 @@ namespace DFU_Program
                     else
                     {
                         string info6 = " 校验失败" + ud.Chack.ToString("X8") + " " + num7.ToString("X8");
-                        // A checksum mismatch is reported but still falls through to the final
-                        // query, so the method can return 0.
                         DisplayUpdatePro.Invoke(jg, -1, 0, 0, info6, "校验失败");
+                        return 9;
                     }
                 }
                 else
