@@ -128,6 +128,10 @@ namespace Printer
                 // The connection was closed by the host or by Reenumerate.
             }
             socket.Close();
+            lock (connections)
+            {
+                connections.Remove(socket);
+            }
         }
 
         /// <summary>
