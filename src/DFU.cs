@@ -74,8 +74,8 @@ namespace DFU_Program
         }
 
         /// <summary>
-        /// Returns 0 on success and -1 on any failure. The device is opened here and closed only on
-        /// success; a failing transfer leaves it open.
+        /// Returns 0 on success and -1 on any failure. The device is opened here and closed again
+        /// once the transfer has ended.
         /// </summary>
         public static int Upgrade(bool jg, string path, ProgressChangeDele ProgressChange, FlashSel flashSel, bool Update_Pro_Flag)
         {
@@ -124,6 +124,7 @@ namespace DFU_Program
             }
             if (UpdataonefileToUsb(jg, Updata, ProgressChange) != 0)
             {
+                DFU_DEV.Close();
                 num = -1;
             }
             else
@@ -135,8 +136,8 @@ namespace DFU_Program
         }
 
         /// <summary>
-        /// Always returns 1, whatever happens on the wire, so callers' checks for 1 never take
-        /// their else branches. Reply problems show up only later, when AnalyzePacket yields an
+        /// Returns 1 once the command is written and a reply read, and 0 when the write or the
+        /// read fails; a reply that does not parse shows up later, when AnalyzePacket yields an
         /// empty Para.
         /// </summary>
         public static int SendComm(byte Type, byte[] Para, int Paralen, out byte[] redata, int readlength, int readTimeout)
@@ -144,11 +145,17 @@ namespace DFU_Program
             redata = new byte[0];
             byte[] buffer = Protocol.Package(Type, Para, (uint) Paralen);
             // 0x7d0 is a 2000 ms write timeout.
-            DFU_DEV.Write(buffer, 0x7d0);
+            if (!DFU_DEV.Write(buffer, 0x7d0))
+            {
+                return 0;
+            }
             // The reply buffer is 1024 bytes; Read receives it by ref, so the copy below reflects
             // whatever array Read leaves in place.
             byte[] readBuff = new byte[0x400];
-            DFU_DEV.Read(ref readBuff, readlength, readTimeout);
+            if (!DFU_DEV.Read(ref readBuff, readlength, readTimeout))
+            {
+                return 0;
+            }
             redata = new byte[readBuff.Length];
             for (int i = 0; i < readBuff.Length; i++)
             {
@@ -169,6 +176,19 @@ namespace DFU_Program
         }
 
         /// <summary>
+        /// The status byte that leads a reply's parameters; a reply that did not parse, or that
+        /// carries no parameters, has none and gives 0xff, which ErrCode names as undefined.
+        /// </summary>
+        private static byte Status(byte[] para)
+        {
+            if (para.Length == 0)
+            {
+                return 0xff;
+            }
+            return para[0];
+        }
+
+        /// <summary>
         /// Runs the full sequence: query, control/erase, packet writes, checksum verify, then query
         /// again. Each stage has its own return code (6, 7, 8, 9, 10), and 0 means all stages
         /// passed.
@@ -185,9 +205,8 @@ namespace DFU_Program
                 byte[] para = new byte[0];
                 Protocol.AnalyzePacket(readData, out num2, out para);
                 DeviceInf inf = new DeviceInf();
-                // A status byte of 0 after the echoed type means success. An unparsable reply
-                // leaves para empty, so para[0] would throw here.
-                if ((num2 == 2) && (para[0] == 0))
+                // A status byte of 0 after the echoed type means success.
+                if ((num2 == 2) && (Status(para) == 0))
                 {
                     DisplayUpdatePro.Invoke(jg, -1, 0, 0, " 查询设备参数成功", "查询设备参数成功");
                     // The leading status byte is stripped before the "key:value," text is parsed.
@@ -200,7 +219,7 @@ namespace DFU_Program
                 }
                 else
                 {
-                    string info2 = "查询设备参数失败" + num2.ToString("X2") + " " + ErrCode.ErrCodeToStr(para[0]);
+                    string info2 = "查询设备参数失败" + num2.ToString("X2") + " " + ErrCode.ErrCodeToStr(Status(para));
                     DisplayUpdatePro.Invoke(jg, -1, 0, 0, info2, "查询设备参数失败");
                     return 6;
                 }
@@ -244,13 +263,13 @@ namespace DFU_Program
                 byte num3;
                 byte[] buffer3 = new byte[0];
                 Protocol.AnalyzePacket(readData, out num3, out buffer3);
-                if ((num3 == 3) && (buffer3[0] == 0))
+                if ((num3 == 3) && (Status(buffer3) == 0))
                 {
                     DisplayUpdatePro.Invoke(jg, -1, 0, 0, " 所需空间擦除成功", "所需空间擦除成功");
                 }
                 else
                 {
-                    string info4 = " 升级控制命令失败" + num3.ToString("X2") + " " + ErrCode.ErrCodeToStr(buffer3[0]);
+                    string info4 = " 升级控制命令失败" + num3.ToString("X2") + " " + ErrCode.ErrCodeToStr(Status(buffer3));
                     DisplayUpdatePro.Invoke(jg, -1, 0, 0, info4, "升级控制命令失败");
                     return 7;
                 }
@@ -298,9 +317,9 @@ namespace DFU_Program
                 {
                     byte num4;
                     Protocol.AnalyzePacket(readData, out num4, out buffer7);
-                    if ((num4 != 4) || (buffer7[0] != 0))
+                    if ((num4 != 4) || (Status(buffer7) != 0))
                     {
-                        num5 = buffer7[0];
+                        num5 = Status(buffer7);
                         string info5 = " 升级中失败" + num4.ToString("X2") + " " + ErrCode.ErrCodeToStr(num5);
                         DisplayUpdatePro.Invoke(jg, -1, 0, 0, info5, " 升级中失败");
                         return 8;
@@ -344,7 +363,7 @@ namespace DFU_Program
                 byte num6;
                 byte[] para;
                 Protocol.AnalyzePacket(readData, out num6, out para);
-                if ((num6 == 6) && (para[0] == 0))
+                if ((num6 == 6) && (Status(para) == 0))
                 {
                     uint num7 = 0;
                     // The device returns the checksum big-endian in para[1..4].
@@ -365,7 +384,7 @@ namespace DFU_Program
                 }
                 else
                 {
-                    string info7 = " 校验命令失败" + num6.ToString("X2") + " " + ErrCode.ErrCodeToStr(para[0]);
+                    string info7 = " 校验命令失败" + num6.ToString("X2") + " " + ErrCode.ErrCodeToStr(Status(para));
                     DisplayUpdatePro.Invoke(jg, -1, 0, 0, info7, "校验命令失败");
                     return 9;
                 }
@@ -380,7 +399,7 @@ namespace DFU_Program
                 byte num8;
                 byte[] para;
                 Protocol.AnalyzePacket(readData, out num8, out para);
-                if ((num8 == 2) && (para[0] == 0))
+                if ((num8 == 2) && (Status(para) == 0))
                 {
                     DisplayUpdatePro.Invoke(jg, -1, 100, 0, " 查询升级后设备参数成功", "查询升级后设备参数成功");
                     DeviceInf inf2 = new DeviceInf();
@@ -390,7 +409,7 @@ namespace DFU_Program
                 }
                 else
                 {
-                    string info8 = " 查询设备参数失败" + num8.ToString("X2") + " " + ErrCode.ErrCodeToStr(para[0]);
+                    string info8 = " 查询设备参数失败" + num8.ToString("X2") + " " + ErrCode.ErrCodeToStr(Status(para));
                     DisplayUpdatePro.Invoke(jg, -1, 0, 0, info8, "查询设备参数失败");
                     return 10;
                 }

@@ -321,7 +321,8 @@ namespace DFU_Program
                             if (DFU.Upgrade(flag2, appPath, setCur, DFU.FlashSel.FlashSel_app, Update_Produce_flag) == 0)
                             {
                                 setCur(flag2, -1, 100, 0, ">固件升级完成", "固件升级完成");
-                                if (flag)
+                                // A font image still to come needs the device in update mode.
+                                if (flag && (fontPath == null))
                                 {
                                     DFU.Reboot();
                                 }
@@ -356,6 +357,11 @@ namespace DFU_Program
             else
             {
                 Get_UpdateFile(Directory.GetCurrentDirectory());
+                if (App == null)
+                {
+                    Console.WriteLine("请选择正确的升级文件");
+                    return;
+                }
                 IDeviceNotifier notifier = DeviceNotifier.OpenDeviceNotifier();
                 notifier.OnDeviceNotify += new EventHandler<DeviceNotifyEventArgs>(program._usbNotifier_OnDeviceNotify);
                 Console.WriteLine(">提示：1.本升级程序适用于QR-365系列");
@@ -374,8 +380,7 @@ namespace DFU_Program
 
         /// <summary>
         /// Picks the first *.PRTU file in the directory and stores only its file name, which is
-        /// resolved against the current directory. With no file present, App stays null and
-        /// GetApp_Infor throws.
+        /// resolved against the current directory. With no file present, App stays null.
         /// </summary>
         private static void Get_UpdateFile(string Fpath)
         {
@@ -390,9 +395,9 @@ namespace DFU_Program
             {
                 Reboot = true;
                 App = str;
+                Ver = GetApp_Infor(App)[1];
+                Product_Model = GetApp_Infor(App)[0];
             }
-            Ver = GetApp_Infor(App)[1];
-            Product_Model = GetApp_Infor(App)[0];
         }
         public enum USB_Mode
         {

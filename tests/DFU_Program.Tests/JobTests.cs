@@ -175,7 +175,9 @@ namespace DFU_Program.Tests
             using (Child printer = Printer())
             {
                 EnterUpdate();
-                RunMain(Sample, "-r");
+                string font = Path.Combine(Path.GetTempPath(), "font.bin");
+                File.WriteAllBytes(font, new byte[700]);
+                Assert.EndsWith("100#字库升级完成", RunMain(Sample, font, "-r").Trim());
                 printer.WaitFor("rebooting into normal mode");
             }
         }
@@ -230,9 +232,11 @@ namespace DFU_Program.Tests
 
         /// <summary>
         /// A device on the bus that answers every command with status 0, but the erase with
-        /// eraseStatus and the verify with a checksum of 0, until the listener stops.
+        /// eraseStatus, the verify with a checksum of 0 and the command garbled with three bytes
+        /// that are no frame; it goes away when sent the command gone. It serves until the
+        /// listener stops.
         /// </summary>
-        private static void FakeDevice(TcpListener listener, byte eraseStatus)
+        private static void FakeDevice(TcpListener listener, byte eraseStatus, byte garbled, byte gone)
         {
             try
             {
@@ -245,7 +249,16 @@ namespace DFU_Program.Tests
                     while ((head = reader.ReadBytes(2)).Length == 2)
                     {
                         byte type = reader.ReadBytes((head[0] << 8) | head[1])[6];
+                        if (type == gone)
+                        {
+                            socket.Close();
+                            break;
+                        }
                         byte[] reply = Protocol.Package(type, new byte[] { type == 3 ? eraseStatus : (byte) 0, 0, 0, 0, 0 });
+                        if (type == garbled)
+                        {
+                            reply = new byte[] { 1, 2, 3 };
+                        }
                         socket.Send(new byte[] { 0, (byte) reply.Length });
                         socket.Send(reply);
                     }
@@ -259,10 +272,19 @@ namespace DFU_Program.Tests
         [Fact]
         public void DeviceStatusAndFailedVerifyFailTheUpdate()
         {
-            foreach (byte eraseStatus in new byte[] { 0, 5 })
+            // Erase status, garbled command, command the device goes away on, the last line shown.
+            object[][] cases = new object[][]
+            {
+                new object[] { 0, 0, 0, " 校验失败0001E78D 00000000" },
+                new object[] { 5, 0, 0, " 升级控制命令失败03 升级内容超过规定范围" },
+                new object[] { 0, 2, 0, "查询设备参数失败00 未定义错误代码" },
+                new object[] { 0, 4, 0, " 升级中失败00 未定义错误代码" },
+                new object[] { 0, 0, 2, ">查询设备参数:" }
+            };
+            foreach (object[] c in cases)
             {
                 TcpListener listener = FreePort();
-                Thread device = new Thread(() => FakeDevice(listener, eraseStatus));
+                Thread device = new Thread(() => FakeDevice(listener, Convert.ToByte(c[0]), Convert.ToByte(c[1]), Convert.ToByte(c[2])));
                 device.IsBackground = true;
                 device.Start();
                 int result = 0;
@@ -271,13 +293,23 @@ namespace DFU_Program.Tests
                 listener.Stop();
                 Assert.Equal(-1, result);
                 Assert.DoesNotContain("升级完成", output);
-                Assert.Contains(eraseStatus == 0 ? " 校验失败0001E78D 00000000" : " 升级控制命令失败03 升级内容超过规定范围", output);
+                Assert.EndsWith((string) c[3], output.TrimEnd());
             }
         }
 
         [Fact]
         public void WatchModeFlashesThePrinterPluggedIn()
         {
+            string cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName);
+            try
+            {
+                Assert.Equal("请选择正确的升级文件", RunMain().Trim());
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(cwd);
+            }
             string dir = Path.Combine(Path.GetTempPath(), "watch");
             Directory.CreateDirectory(dir);
             File.Copy(Sample, Path.Combine(dir, "QR-365.PRTU"), true);
