@@ -216,26 +216,26 @@ namespace DFU_Program
         /// </summary>
         public static string[] GetApp_Infor(string path)
         {
-            string[] strArray = new string[] { "", "" };
+            string[] info = new string[] { "", "" };
             FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read);
             byte[] data = new byte[stream.Length];
             stream.Read(data, 0, (int) stream.Length);
             stream.Close();
-            byte[] firWriteAddr = Updata.GetForFiledata(data, 0x1c);
-            int addrForbyte = Updata.GetAddrForbyte(firWriteAddr);
-            if ((addrForbyte > 0) && (addrForbyte < data.Length))
+            byte[] field = Updata.GetForFiledata(data, 0x1c);
+            int tableAddr = Updata.GetAddrForbyte(field);
+            if ((tableAddr > 0) && (tableAddr < data.Length))
             {
-                firWriteAddr = Updata.GetForFiledata(data, addrForbyte + 4);
-                int num2 = Updata.GetAddrForbyte(firWriteAddr);
-                firWriteAddr = Updata.GetForFiledata(data, addrForbyte + 8);
-                int num3 = Updata.GetAddrForbyte(firWriteAddr);
-                if ((((num2 > 0) && (num2 < data.Length)) && (num3 > 0)) && (num3 < data.Length))
+                field = Updata.GetForFiledata(data, tableAddr + 4);
+                int modelAddr = Updata.GetAddrForbyte(field);
+                field = Updata.GetForFiledata(data, tableAddr + 8);
+                int verAddr = Updata.GetAddrForbyte(field);
+                if ((((modelAddr > 0) && (modelAddr < data.Length)) && (verAddr > 0)) && (verAddr < data.Length))
                 {
-                    strArray[0] = Updata.GetStringForFiledata(data, num2);
-                    strArray[1] = Updata.GetStringForFiledata(data, num3);
+                    info[0] = Updata.GetStringForFiledata(data, modelAddr);
+                    info[1] = Updata.GetStringForFiledata(data, verAddr);
                 }
             }
-            return strArray;
+            return info;
         }
 
         /// <summary>
@@ -260,49 +260,49 @@ namespace DFU_Program
         {
             string appPath = null;
             string fontPath = null;
-            bool flag = false;
-            bool flag2 = false;
-            int num = 0;
+            bool reboot = false;
+            bool humanReadable = false;
+            int selection = 0;
             Program program = new Program(); 
             DFU.ProgressChangeDele setCur = new DFU.ProgressChangeDele(CmdSreemOp);
             // The placeholder thread is never started, so IsAlive is false on the first update.
             program.DFU_Update = new System.Threading.Thread(new System.Threading.ThreadStart(program.idle));//占位线程
             if (args.Length != 0)
             {
-                foreach (string str3 in args)
+                foreach (string arg in args)
                 {
                     // Suffix matching is case-sensitive, so ".prtu" or ".BIN" are not recognised.
-                    if (str3.EndsWith(".PRTU"))
+                    if (arg.EndsWith(".PRTU"))
                     {
-                        appPath = str3;
-                        string[] strArray2 = GetApp_Infor(appPath);
-                        Product_Model = strArray2[0];
-                        Ver = strArray2[1];
+                        appPath = arg;
+                        string[] appInfo = GetApp_Infor(appPath);
+                        Product_Model = appInfo[0];
+                        Ver = appInfo[1];
                     }
-                    if (str3.EndsWith(".bin"))
+                    if (arg.EndsWith(".bin"))
                     {
-                        fontPath = str3;
+                        fontPath = arg;
                     }
-                    if (str3.EndsWith("-r"))
+                    if (arg.EndsWith("-r"))
                     {
-                        flag = true;
+                        reboot = true;
                     }
-                    if (str3.EndsWith("-p"))
+                    if (arg.EndsWith("-p"))
                     {
                         Update_Produce_flag = true;
                     }
                 }
                 // If no update-mode device is present, the tool tries to switch a normal-mode
                 // 09c5/0386 printer into update mode, then waits 2 seconds for it to reappear.
-                if (!DFU.IsConnected("09e2"))
+                if (!DFU.IsConnected(DFU.SupportVids[0]))
                 {
                     UsbDevice_Printer printer = UsbDevice_Printer.GetPrinter("vid_09c5", "pid_0386");
                     if (printer != null)
                     {
                         printer.Open();
-                        printer.Write(new byte[] { 0x10, 0xff, 0x12, 0xaa, 0xaa }, 0x3e8);
+                        printer.Write(new byte[] { 0x10, 0xff, 0x12, 0xaa, 0xaa }, 1000);
                         printer.Close();
-                        Thread.Sleep(0x7d0);
+                        Thread.Sleep(2000);
                         Console.WriteLine("等待打印机连接");
                     }
                     else
@@ -314,32 +314,32 @@ namespace DFU_Program
                 {
                     if ((fontPath != null) || (appPath != null))
                     {
-                        // Because flag2 is always false and num is always 0 here, both images are
-                        // flashed whenever they are given, application first.
-                        if ((appPath != null) && ((((num == 1) || (num == 3)) || !flag2)))
+                        // Because humanReadable is always false and selection is always 0 here, both
+                        // images are flashed whenever they are given, application first.
+                        if ((appPath != null) && ((((selection == 1) || (selection == 3)) || !humanReadable)))
                         {
-                            if (DFU.Upgrade(flag2, appPath, setCur, DFU.FlashSel.FlashSel_app, Update_Produce_flag) == 0)
+                            if (DFU.Upgrade(humanReadable, appPath, setCur, DFU.FlashSel.FlashSel_app, Update_Produce_flag) == 0)
                             {
-                                setCur(flag2, -1, 100, 0, ">固件升级完成", "固件升级完成");
+                                setCur(humanReadable, -1, 100, 0, ">固件升级完成", "固件升级完成");
                                 // A font image still to come needs the device in update mode.
-                                if (flag && (fontPath == null))
+                                if (reboot && (fontPath == null))
                                 {
                                     DFU.Reboot();
                                 }
                             }
                         }
-                        if ((fontPath != null) && ((((num == 2) || (num == 3)) || !flag2)))
+                        if ((fontPath != null) && ((((selection == 2) || (selection == 3)) || !humanReadable)))
                         {
-                            if (DFU.Upgrade(flag2, fontPath, setCur, DFU.FlashSel.FlashSel_font, Update_Produce_flag) == 0)
+                            if (DFU.Upgrade(humanReadable, fontPath, setCur, DFU.FlashSel.FlashSel_font, Update_Produce_flag) == 0)
                             {
-                                setCur(flag2, -1, 100, 0, ">字库升级完成", "字库升级完成");
-                                if (flag)
+                                setCur(humanReadable, -1, 100, 0, ">字库升级完成", "字库升级完成");
+                                if (reboot)
                                 {
                                     DFU.Reboot();
                                 }
                             }
                         }
-                        if (flag2)
+                        if (humanReadable)
                         {
                             Console.ReadLine();
                         }
@@ -384,17 +384,17 @@ namespace DFU_Program
         /// </summary>
         private static void Get_UpdateFile(string Fpath)
         {
-            string str = "";
+            string fileName = "";
             string[] files = Directory.GetFiles(Fpath, "*.PRTU");
-            foreach (string str2 in files)
+            foreach (string file in files)
             {
-                str = Path.GetFileName(str2);
+                fileName = Path.GetFileName(file);
                 break;
             }
             if (files.Length != 0)
             {
                 Reboot = true;
-                App = str;
+                App = fileName;
                 Ver = GetApp_Infor(App)[1];
                 Product_Model = GetApp_Infor(App)[0];
             }

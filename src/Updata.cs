@@ -45,9 +45,9 @@ namespace DFU_Program
             }
             if (FlashSel == 0)
             {
-                string[] strArray = Program.GetApp_Infor(FileName);
-                AppName = strArray[0];
-                Ver = strArray[1];
+                string[] appInfo = Program.GetApp_Infor(FileName);
+                AppName = appInfo[0];
+                Ver = appInfo[1];
             }
             return 0;
         }
