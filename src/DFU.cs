@@ -29,8 +29,7 @@ namespace DFU_Program
         {
             for (int i = 0; i < SupportVids.Length; i++)
             {
-                string str = vidstr;
-                if (str.ToLower().Contains(SupportVids[i]))
+                if (vidstr.ToLower().Contains(SupportVids[i]))
                 {
                     return true;
                 }
@@ -44,17 +43,16 @@ namespace DFU_Program
         /// </summary>
         public static bool IsConnected(string vidpid)
         {
-            bool flag = false;
+            bool found = false;
             foreach (UsbDevice_Printer printer in UsbDevice_Printer.GetPrinterList())
             {
-                string str = printer.PRINTER_VID;
-                if (str.ToLower().Contains(vidpid))
+                if (printer.PRINTER_VID.ToLower().Contains(vidpid))
                 {
-                    flag = true;
+                    found = true;
                     break;
                 }
             }
-            return flag;
+            return found;
         }
 
         /// <summary>
@@ -62,15 +60,15 @@ namespace DFU_Program
         /// SendComm and Reboot depend on this having returned true.
         /// </summary>
         public static bool IsConnected() {
-            bool flag = false;
+            bool found = false;
             foreach (UsbDevice_Printer printer in UsbDevice_Printer.GetPrinterList()) {
                 if (SupportedVid(printer.PRINTER_VID)) { 
                     DFU_DEV = printer;
-                    flag = true;
+                    found = true;
                     break;
                 }            
             }
-            return flag;
+            return found;
         }
 
         /// <summary>
@@ -79,7 +77,7 @@ namespace DFU_Program
         /// </summary>
         public static int Upgrade(bool jg, string path, ProgressChangeDele ProgressChange, FlashSel flashSel, bool Update_Pro_Flag)
         {
-            int num = 0;
+            int result = 0;
             Updata = new Updata();
             Updata.BeiZhu = "APP ";
             Updata.FileName = path;
@@ -109,8 +107,7 @@ namespace DFU_Program
             else
             {
                 ProgressChange.Invoke(jg, -1, 0, 0, ">文件读取失败", "文件读取失败");
-                num = -1;
-                return num;
+                return -1;
             }
             // The empty branch is intentional: only the failure path needs handling.
             if (DFU_DEV.Open())
@@ -119,20 +116,19 @@ namespace DFU_Program
             else
             {
                 ProgressChange.Invoke(jg, -1, 0, 0, ">USB打开失败", "USB打开失败");
-                num = -1;
-                return num;
+                return -1;
             }
             if (UpdataonefileToUsb(jg, Updata, ProgressChange) != 0)
             {
                 DFU_DEV.Close();
-                num = -1;
+                result = -1;
             }
             else
             {
                 DFU_DEV.Close();
                 ProgressChange.Invoke(jg, -1, 0, 0, ">升级完成", "升级完成");
             }
-            return num;
+            return result;
         }
 
         /// <summary>
@@ -144,14 +140,13 @@ namespace DFU_Program
         {
             redata = new byte[0];
             byte[] buffer = Protocol.Package(Type, Para, (uint) Paralen);
-            // 0x7d0 is a 2000 ms write timeout.
-            if (!DFU_DEV.Write(buffer, 0x7d0))
+            if (!DFU_DEV.Write(buffer, 2000))
             {
                 return 0;
             }
             // The reply buffer is 1024 bytes; Read receives it by ref, so the copy below reflects
             // whatever array Read leaves in place.
-            byte[] readBuff = new byte[0x400];
+            byte[] readBuff = new byte[1024];
             if (!DFU_DEV.Read(ref readBuff, readlength, readTimeout))
             {
                 return 0;
@@ -171,8 +166,7 @@ namespace DFU_Program
 
         public static int SendComm(byte Type, out byte[] redata, int readlength, int readTimeout)
         {
-            byte[] buffer = new byte[0];
-            return SendComm(Type, buffer, out redata, readlength, readTimeout);
+            return SendComm(Type, new byte[0], out redata, readlength, readTimeout);
         }
 
         /// <summary>
@@ -195,32 +189,32 @@ namespace DFU_Program
         /// </summary>
         private static int UpdataonefileToUsb(bool jg, Updata ud, ProgressChangeDele DisplayUpdatePro)
         {
-            int num = 0;
+            int index = 0;
             DisplayUpdatePro.Invoke(jg, -1, 0, 0, ">查询设备参数:", "查询设备参数");
             byte[] readData = new byte[0];
             // Command 2 queries device parameters, with a 3000 ms read timeout.
-            if (SendComm(2, out readData, 300, 0xbb8) == 1)
+            if (SendComm(2, out readData, 300, 3000) == 1)
             {
-                byte num2;
+                byte replyType;
                 byte[] para = new byte[0];
-                Protocol.AnalyzePacket(readData, out num2, out para);
+                Protocol.AnalyzePacket(readData, out replyType, out para);
                 DeviceInf inf = new DeviceInf();
                 // A status byte of 0 after the echoed type means success.
-                if ((num2 == 2) && (Status(para) == 0))
+                if ((replyType == 2) && (Status(para) == 0))
                 {
                     DisplayUpdatePro.Invoke(jg, -1, 0, 0, " 查询设备参数成功", "查询设备参数成功");
                     // The leading status byte is stripped before the "key:value," text is parsed.
                     byte[] inData = new byte[para.Length - 1];
-                    for (num = 0; num < inData.Length; num++)
+                    for (index = 0; index < inData.Length; index++)
                     {
-                        inData[num] = para[num + 1];
+                        inData[index] = para[index + 1];
                     }
                     inf.GetDeviceInf(inData);
                 }
                 else
                 {
-                    string info2 = "查询设备参数失败" + num2.ToString("X2") + " " + ErrCode.ErrCodeToStr(Status(para));
-                    DisplayUpdatePro.Invoke(jg, -1, 0, 0, info2, "查询设备参数失败");
+                    string message = "查询设备参数失败" + replyType.ToString("X2") + " " + ErrCode.ErrCodeToStr(Status(para));
+                    DisplayUpdatePro.Invoke(jg, -1, 0, 0, message, "查询设备参数失败");
                     return 6;
                 }
                 // The image may go only to a device with the same app name, or across the QR-365
@@ -258,19 +252,19 @@ namespace DFU_Program
             Protocol.Uint32ToByte(data, 5, ud.EndAddr);
             // Command 3 has a 5000 ms timeout because the device erases the target range before
             // replying.
-            if (SendComm(3, data, out readData, 100, 0x1388) == 1)
+            if (SendComm(3, data, out readData, 100, 5000) == 1)
             {
-                byte num3;
-                byte[] buffer3 = new byte[0];
-                Protocol.AnalyzePacket(readData, out num3, out buffer3);
-                if ((num3 == 3) && (Status(buffer3) == 0))
+                byte replyType;
+                byte[] para = new byte[0];
+                Protocol.AnalyzePacket(readData, out replyType, out para);
+                if ((replyType == 3) && (Status(para) == 0))
                 {
                     DisplayUpdatePro.Invoke(jg, -1, 0, 0, " 所需空间擦除成功", "所需空间擦除成功");
                 }
                 else
                 {
-                    string info4 = " 升级控制命令失败" + num3.ToString("X2") + " " + ErrCode.ErrCodeToStr(Status(buffer3));
-                    DisplayUpdatePro.Invoke(jg, -1, 0, 0, info4, "升级控制命令失败");
+                    string message = " 升级控制命令失败" + replyType.ToString("X2") + " " + ErrCode.ErrCodeToStr(Status(para));
+                    DisplayUpdatePro.Invoke(jg, -1, 0, 0, message, "升级控制命令失败");
                     return 7;
                 }
             }
@@ -293,13 +287,13 @@ namespace DFU_Program
             // and 0x00.
             byte[] param = new byte[7];
             param[0] = ud.FlashSel;
-            num = 0;
-            while (num < ud.PacketNum)
+            index = 0;
+            while (index < ud.PacketNum)
             {
-                byte[] buffer7;
-                byte num5;
-                Protocol.Uint32ToByte(param, 1, (uint) num);
-                byte[] packet = ud.GetPacket((uint) num);
+                byte[] replyPara;
+                byte progress;
+                Protocol.Uint32ToByte(param, 1, (uint) index);
+                byte[] packet = ud.GetPacket((uint) index);
                 param[5] = (byte)(packet.Length / 0x100);
                 param[6] = (byte)(packet.Length % 0x100);
                 byte[] para = new byte[param.Length + packet.Length];
@@ -313,15 +307,14 @@ namespace DFU_Program
                 }
                 // Packets go strictly in index order, one per reply; any failure aborts the
                 // transfer and nothing is retried.
-                if (SendComm(4, para, out readData, 100, 0xbb8) == 1)
+                if (SendComm(4, para, out readData, 100, 3000) == 1)
                 {
-                    byte num4;
-                    Protocol.AnalyzePacket(readData, out num4, out buffer7);
-                    if ((num4 != 4) || (Status(buffer7) != 0))
+                    byte replyType;
+                    Protocol.AnalyzePacket(readData, out replyType, out replyPara);
+                    if ((replyType != 4) || (Status(replyPara) != 0))
                     {
-                        num5 = Status(buffer7);
-                        string info5 = " 升级中失败" + num4.ToString("X2") + " " + ErrCode.ErrCodeToStr(num5);
-                        DisplayUpdatePro.Invoke(jg, -1, 0, 0, info5, " 升级中失败");
+                        string message = " 升级中失败" + replyType.ToString("X2") + " " + ErrCode.ErrCodeToStr(Status(replyPara));
+                        DisplayUpdatePro.Invoke(jg, -1, 0, 0, message, " 升级中失败");
                         return 8;
                     }
                 }
@@ -331,17 +324,17 @@ namespace DFU_Program
                 }
                 // The last packet is forced to 100 so that integer division cannot leave the bar
                 // short. For example, 50 packets at index 49 would otherwise compute 98.
-                if (num == (ud.PacketNum - 1))
+                if (index == (ud.PacketNum - 1))
                 {
-                    num5 = 100;
+                    progress = 100;
                 }
                 else
                 {
-                    num5 = (byte) ((((uint) 100) * ((uint) num)) / ud.PacketNum);
+                    progress = (byte) ((100 * (uint) index) / ud.PacketNum);
                 }
-                if (num5 < 100)
+                if (progress < 100)
                 {
-                    DisplayUpdatePro.Invoke(jg, -1, (int) num5, 1, "*", info);
+                    DisplayUpdatePro.Invoke(jg, -1, progress, 1, "*", info);
                 }
                 else
                 {
@@ -349,7 +342,7 @@ namespace DFU_Program
                     // percentage.
                     DisplayUpdatePro.Invoke(jg, 100, 100, 1, "*", info);
                 }
-                num++;
+                index++;
             }
             DisplayUpdatePro.Invoke(jg, -1, 100, 0, " 升级数据写入完毕", "升级数据写入完毕");
             DisplayUpdatePro.Invoke(jg, -1, 0, 0, ">升级数据校验中:", "升级数据校验中");
@@ -358,34 +351,34 @@ namespace DFU_Program
             Protocol.Uint32ToByte(data, 5, ud.EndAddr);
             // The verify timeout is 40000 ms because the device computes a checksum over the whole
             // range.
-            if (SendComm(6, data, out readData, 100, 0x9c40) == 1)
+            if (SendComm(6, data, out readData, 100, 40000) == 1)
             {
-                byte num6;
+                byte replyType;
                 byte[] para;
-                Protocol.AnalyzePacket(readData, out num6, out para);
-                if ((num6 == 6) && (Status(para) == 0))
+                Protocol.AnalyzePacket(readData, out replyType, out para);
+                if ((replyType == 6) && (Status(para) == 0))
                 {
-                    uint num7 = 0;
+                    uint checksum = 0;
                     // The device returns the checksum big-endian in para[1..4].
-                    num7 += ((uint) para[1]) << 0x18;
-                    num7 += ((uint) para[2]) << 0x10;
-                    num7 += ((uint) para[3]) << 8;
-                    num7 += para[4];
-                    if (ud.Chack == num7)
+                    checksum += ((uint) para[1]) << 24;
+                    checksum += ((uint) para[2]) << 16;
+                    checksum += ((uint) para[3]) << 8;
+                    checksum += para[4];
+                    if (ud.Chack == checksum)
                     {
                         DisplayUpdatePro.Invoke(jg, -1, 20, 0, " 校验成功", "校验成功");
                     }
                     else
                     {
-                        string info6 = " 校验失败" + ud.Chack.ToString("X8") + " " + num7.ToString("X8");
-                        DisplayUpdatePro.Invoke(jg, -1, 0, 0, info6, "校验失败");
+                        string message = " 校验失败" + ud.Chack.ToString("X8") + " " + checksum.ToString("X8");
+                        DisplayUpdatePro.Invoke(jg, -1, 0, 0, message, "校验失败");
                         return 9;
                     }
                 }
                 else
                 {
-                    string info7 = " 校验命令失败" + num6.ToString("X2") + " " + ErrCode.ErrCodeToStr(Status(para));
-                    DisplayUpdatePro.Invoke(jg, -1, 0, 0, info7, "校验命令失败");
+                    string message = " 校验命令失败" + replyType.ToString("X2") + " " + ErrCode.ErrCodeToStr(Status(para));
+                    DisplayUpdatePro.Invoke(jg, -1, 0, 0, message, "校验命令失败");
                     return 9;
                 }
             }
@@ -394,23 +387,23 @@ namespace DFU_Program
                 return 9;
             }
             DisplayUpdatePro.Invoke(jg, -1, 80, 0, ">查询升级后的设备参数:", "查询升级后的设备参数");
-            if (SendComm(2, out readData, 300, 0x7d0) == 1)
+            if (SendComm(2, out readData, 300, 2000) == 1)
             {
-                byte num8;
+                byte replyType;
                 byte[] para;
-                Protocol.AnalyzePacket(readData, out num8, out para);
-                if ((num8 == 2) && (Status(para) == 0))
+                Protocol.AnalyzePacket(readData, out replyType, out para);
+                if ((replyType == 2) && (Status(para) == 0))
                 {
                     DisplayUpdatePro.Invoke(jg, -1, 100, 0, " 查询升级后设备参数成功", "查询升级后设备参数成功");
-                    DeviceInf inf2 = new DeviceInf();
+                    DeviceInf inf = new DeviceInf();
                     // Unlike the first query, the status byte is not stripped here before parsing;
                     // the result is not used.
-                    inf2.GetDeviceInf(para);
+                    inf.GetDeviceInf(para);
                 }
                 else
                 {
-                    string info8 = " 查询设备参数失败" + num8.ToString("X2") + " " + ErrCode.ErrCodeToStr(Status(para));
-                    DisplayUpdatePro.Invoke(jg, -1, 0, 0, info8, "查询设备参数失败");
+                    string message = " 查询设备参数失败" + replyType.ToString("X2") + " " + ErrCode.ErrCodeToStr(Status(para));
+                    DisplayUpdatePro.Invoke(jg, -1, 0, 0, message, "查询设备参数失败");
                     return 10;
                 }
             }
