@@ -98,62 +98,62 @@ namespace DFU_Program
         /// </summary>
         public int GetDeviceInf(string InfStr)
         {
-            string[] strArray = InfStr.Split(new char[] { ',' });
-            foreach (string str in strArray)
+            string[] entries = InfStr.Split(new char[] { ',' });
+            foreach (string entry in entries)
             {
-                string[] strArray2 = str.Split(new char[] { ':' });
-                if (strArray2.Length == 2)
+                string[] pair = entry.Split(new char[] { ':' });
+                if (pair.Length == 2)
                 {
-                    string s = strArray2[0];
-                    if (s != null)
+                    string key = pair[0];
+                    if (key != null)
                     {
-                        if (s == "CO")
+                        if (key == "CO")
                         {
-                            this.Company = strArray2[1];
+                            this.Company = pair[1];
                         }
-                        if (s == "BR")
+                        if (key == "BR")
                         {
-                            this.Brand = strArray2[1];
+                            this.Brand = pair[1];
                         }
-                        if (s == "PR")
+                        if (key == "PR")
                         {
-                            this.ProductModel = strArray2[1];
+                            this.ProductModel = pair[1];
                         }
-                        if (s == "HV")
+                        if (key == "HV")
                         {
-                            this.HardwareVersion = strArray2[1];
+                            this.HardwareVersion = pair[1];
                         }
-                        if (s == "FV")
+                        if (key == "FV")
                         {
-                            this.FirmwareVersion = strArray2[1];
+                            this.FirmwareVersion = pair[1];
                         }
-                        if (s == "JA")
+                        if (key == "JA")
                         {
-                            this.BootJmapAddr = strArray2[1];
+                            this.BootJmapAddr = pair[1];
                         }
-                        if (s == "MS")
+                        if (key == "MS")
                         {
-                            this.BootMaxAppSize = strArray2[1];
+                            this.BootMaxAppSize = pair[1];
                         }
-                        if (s == "ZK")
+                        if (key == "ZK")
                         {
-                            this.BootZiku = strArray2[1];
+                            this.BootZiku = pair[1];
                         }
-                        if (s == "ZS")
+                        if (key == "ZS")
                         {
-                            this.BootZikuSize = strArray2[1];
+                            this.BootZikuSize = pair[1];
                         }
-                        if (s == "CID")
+                        if (key == "CID")
                         {
-                            this.BootCPUID = strArray2[1];
+                            this.BootCPUID = pair[1];
                         }
-                        if (s == "AN")
+                        if (key == "AN")
                         {
-                            this.APPSoftName = strArray2[1];
+                            this.APPSoftName = pair[1];
                         }
-                        if (s == "SV")
+                        if (key == "SV")
                         {
-                            this.SoftwareVersion = strArray2[1];
+                            this.SoftwareVersion = pair[1];
                         }
                     }
                 }
@@ -188,24 +188,24 @@ namespace DFU_Program
             {
                 bufferpara[6 + i] = Para[i];
             }
-            byte[] inData = new byte[bufferpara.Length + 7];
-            inData[0] = 0x1b;
-            inData[1] = 0x10;
-            inData[2] = (byte)(bufferpara.Length / 0x100);
-            inData[3] = (byte)(bufferpara.Length % 0x100);
+            byte[] frame = new byte[bufferpara.Length + 7];
+            frame[0] = 0x1b;
+            frame[1] = 0x10;
+            frame[2] = (byte)(bufferpara.Length / 0x100);
+            frame[3] = (byte)(bufferpara.Length % 0x100);
             for (int j = 0; j < bufferpara.Length; j++)
             {
-                inData[6 + j] = bufferpara[j];
+                frame[6 + j] = bufferpara[j];
             }
-            byte num3 = 0;
+            byte checksum = 0;
             // The checksum is the low 8 bits of the sum of every byte before it, and the overflow
             // wraps by design.
-            for (int k = 0; k < inData.Length - 1; k++)
+            for (int k = 0; k < frame.Length - 1; k++)
             {
-                num3 += inData[k];
+                checksum += frame[k];
             }
-            inData[inData.Length - 1] = num3;
-            return inData;
+            frame[frame.Length - 1] = checksum;
+            return frame;
         }
 
         public static byte[] Package(byte Type, byte[] Para)
@@ -215,8 +215,7 @@ namespace DFU_Program
 
         public static byte[] Package(byte Type)
         {
-            byte[] buffer = new byte[0];
-            return Package(Type, buffer, (uint) 0);
+            return Package(Type, new byte[0], 0);
         }
 
         /// <summary>
@@ -241,16 +240,16 @@ namespace DFU_Program
             {
                 return 0;
             }
-            int num = 0;
+            int sum = 0;
             for (int i = 0; i < (Datalen - 1); i++)
             {
-                num += ReadData[i];
+                sum += ReadData[i];
             }
-            if (((byte) num) != ReadData[((int) Datalen) - 1])
+            if (((byte) sum) != ReadData[Datalen - 1])
             {
                 return 0;
             }
-            Paket = new byte[((int) Datalen) - 7];
+            Paket = new byte[Datalen - 7];
             for (int j = 0; j < (Datalen - 7); j++)
             {
                 Paket[j] = ReadData[j + 6];
@@ -307,10 +306,10 @@ namespace DFU_Program
         /// </summary>
         public static void Uint32ToByte(byte[] by, uint index, uint va)
         {
-            by[(int) index] = (byte) (va >> 0x18);
-            by[(int) (index + 1)] = (byte) (va >> 0x10);
-            by[(int) (index + 2)] = (byte) (va >> 8);
-            by[(int) (index + 3)] = (byte) va;
+            by[index] = (byte) (va >> 24);
+            by[index + 1] = (byte) (va >> 16);
+            by[index + 2] = (byte) (va >> 8);
+            by[index + 3] = (byte) va;
         }
     }
 }
